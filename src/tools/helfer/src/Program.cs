@@ -47,12 +47,13 @@ namespace DaldaRel
 
     class HelperContext : ApplicationContext
     {
-        const string ApiUrl = "https://daldarel.example/c.php?id=";
-        const string SiteUrl = "https://daldarel.example/";
+        // die Adresse der Seite lässt sich mit DALDAREL_SITE umstellen (z. B. auf den Stand-in in stubs/)
+        static readonly string SiteUrl = Environment.GetEnvironmentVariable("DALDAREL_SITE") ?? "https://daldarel.example/";
+        static readonly string ApiUrl = SiteUrl + "c.php?id=";
         const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
         const string RunName = "CalbeVel";
         const string UpdatePublicKey = "<RSAKeyValue><Modulus>zqvGTX+ewA/EQB6cJg1t1gFpfkzAvOpZNoB74IhD6dp4XrzP6Wj7X3nGK+kvreDjod9JmuREBMEtXUAaWsQ+cbMCZ5hrvJIbcUX7lQvCtEeobdFN81dib/O0pfo9SQf2cvpxkOBPKkOrOHueUf8zqWYdKKPiZdWYewaq8lrn+oHd95HjFQ+3/5YmuAxm5nb7aUHWiZtb/Mr0ivpIAo+EtF//lh9JO9Ludv1bdfVkqhQ7WyyKDLCUnMyuBNvTshtR9+gqlpaK+LoIoFt2Kwy7BDYsgUOnsduiD1NVU+IQVmQftDuhE1iUsqPVzzQvIuKiBQpjxrLcOnP+mDxgL3R4mSRfiBoMCYI1Q2skXuIZ6blXVhfGbu5YukISo0qcb2Q/WIl7HvSi6RvHFvFHYdZgYgI7AWjXRZp1ym37NMCcLp6WFPCnadakLknSMUzVBCAltq0n6nT2cqAZr/vkhlgQZuGgWGVTrltohUTqzt+8DfgUAWGFXz/K6VtYzplslORl</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-        const string UpdateUrl = "https://daldarel.example/download/helfer-version.txt";
+        static readonly string UpdateUrl = SiteUrl + "download/helfer-version.txt";
 
         readonly NotifyIcon tray;
         readonly Control invoker;
