@@ -24,7 +24,7 @@ namespace DaldaRel.Stub
                 string call = c.Request.Url.PathAndQuery;
                 File.AppendAllText(Path.Combine(folder, "calls.txt"), call + "\n");
                 Console.WriteLine(call);
-                string file = Path.Combine(folder, Uri.UnescapeDataString(c.Request.Url.AbsolutePath).TrimStart('/'));
+                string file = Path.Combine(folder, c.Request.Url.AbsolutePath.TrimStart('/'));
                 byte[] body;
                 if (c.Request.Url.AbsolutePath == "/c.php") body = Encoding.UTF8.GetBytes(Farm(folder, c.Request.QueryString["id"]));
                 else if (File.Exists(file)) body = File.ReadAllBytes(file);
