@@ -417,12 +417,7 @@ namespace DaldaRel
 
         static string Esc(string s)
         {
-            return SecurityElement(s);
-        }
-
-        static string SecurityElement(string s)
-        {
-            return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+            return SecurityElement.Escape(s);
         }
 
         static bool IsAutostart()
