@@ -326,15 +326,13 @@ namespace DaldaRel
                 {
                     status = "Keine Verbindung: " + e.Message;
                 }
-                string finalStatus = status;
-                List<string> finalFresh = fresh;
                 try
                 {
                     invoker.BeginInvoke((MethodInvoker)delegate
                     {
-                        statusItem.Text = finalStatus.Length > 60 ? finalStatus.Substring(0, 60) + "…" : finalStatus;
-                        if (finalFresh.Count > 0 && seq > 1)
-                            tray.ShowBalloonTip(5000, "DaldaRel", string.Join("\n", finalFresh.ToArray()) + "\nWird im Spiel automatisch eingebucht.", ToolTipIcon.Info);
+                        statusItem.Text = status.Length > 60 ? status.Substring(0, 60) + "…" : status;
+                        if (fresh.Count > 0 && seq > 1)
+                            tray.ShowBalloonTip(5000, "DaldaRel", string.Join("\n", fresh.ToArray()) + "\nWird im Spiel automatisch eingebucht.", ToolTipIcon.Info);
                     });
                 }
                 catch { }
